@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace BGRendererMax.WSServer
+{
+    public static class UserHandler
+    {
+        /// <summary>
+        /// This set is shared across all hub instances; connects and disconnects may call it
+        /// concurrently.
+        /// </summary>
+        public static HashSet<string> ConnectedIds = new HashSet<string>();
+    }
+}
