@@ -16,9 +16,9 @@ namespace BGRendererMax
     /// </summary>
     static class AeLineParser
     {
-        public static JobActionUpdate  Parse(string line)
+        public static JobActionUpdate  Parse(string line, string frame)
         {
-			var result = new JobActionUpdate(); 
+			var result = new JobActionUpdate { Frame = frame }; 
 
 //    aerendercore.exe.2.log: PROGRESS:  (Skipping) (1280) : 568
 //aerendercore.exe.2.log: PROGRESS:  (Skipping) (1281) : 569

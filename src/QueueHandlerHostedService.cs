@@ -107,7 +107,7 @@ namespace BGRendererMax
             RenderQueueItem itemToModify = GetState().getQueueItemByKey(lastJob.GetKey());
 
             itemToModify.MaxThreads += 1;
-            throw new Exception("ERROR BY IMPLEMENTING ADDTHREAD.");
+            StartProcessingNextRenders();
         }
 
         public async void StartProcessingNextRenders()

@@ -129,7 +129,7 @@ namespace BGRendererMax.Controllers
         [EnableCors]
         public MirrorService GetMirrorServiceConfig()
         {
-            return _aerender.GetServiceMirrorConfig();
+            return _aerender.GetMirrorServiceConfig();
         }
 
         [Consumes("application/json")]

@@ -32,13 +32,13 @@ namespace BGRendererMax.Models
             {
                 if (item.threads > 1)
                 {
-                    for (var j = 0; j < item.threads; j++)
+                    var threads = item.threads;
+                    for (var j = 0; j < threads; j++)
                     {
                         output.Add(item);
-                        // This indexes the output list from 0, not from the copy just added, and
-                        // all copies share one object; setting threads here affects every
+                        // All copies share one object; setting threads here affects every
                         // reference to it.
-                        output[j].threads = 1;
+                        item.threads = 1;
                     }
                 }
                 else
