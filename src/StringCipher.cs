@@ -99,9 +99,10 @@ namespace BGRendererMax
                                 // The plaintext is never longer than the ciphertext, so this
                                 // buffer is large enough; only decryptedByteCount bytes are used.
                                 var plainTextBytes = new byte[cipherTextBytes.Length];
-                                // A single Read call is relied on to return all plaintext bytes.
+                                // A single Read may return only part of the plaintext, so
+                                // read until the stream ends.
                                 var decryptedByteCount =
-                                    cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+                                    cryptoStream.ReadAtLeast(plainTextBytes, plainTextBytes.Length, false);
                                 memoryStream.Close();
                                 cryptoStream.Close();
                                 return Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);

@@ -1,0 +1,120 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Xunit;
+
+namespace BGRendererMax.Tests;
+
+public class QueueTests
+{
+    static string[] Keys(JsonElement model, string list) =>
+        model.GetProperty(list).EnumerateArray().Select(e => e.ValueKind == JsonValueKind.String ? e.GetString() : e.GetProperty("key").GetString()).ToArray()!;
+
+    [Fact]
+    public async Task RunSharesFramesBetweenThreadsThenStartsTheNextItem()
+    {
+        await using var worker = await Worker.Start();
+
+        var response = await worker.Run(worker.Render("a", 12, threads: 2), worker.Render("b", 3));
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var started = await worker.Model();
+        var queue = Keys(started, "queue");
+        Assert.Equal(new[] { queue[0], queue[0] }, Worker.Jobs(started).Select(j => j.GetProperty("queueItemKey").GetString()));
+        Assert.Equal(new[] { queue[1] }, Keys(started, "scheduledQueueItems"));
+
+        var done = await worker.WaitFor(Worker.Done);
+        var jobs = Worker.Jobs(done);
+        Assert.Equal(3, jobs.Length);
+        Assert.All(jobs, job => Assert.Equal("true", job.GetProperty("isDone").GetString()));
+        Assert.Equal("12", jobs[0].GetProperty("frame").GetString());
+        Assert.Equal("3", jobs[2].GetProperty("frame").GetString());
+        Assert.All(Enumerable.Range(1, 12), frame => Assert.StartsWith("P6", File.ReadAllText(worker.Frame("a", frame))));
+        Assert.Equal(15, Directory.GetFiles(worker.Output, "*.ppm").Length);
+
+        var invalid = await worker.Http.PostAsync("/api/run", new StringContent("not json", null, "application/json"));
+        Assert.Equal(HttpStatusCode.BadRequest, invalid.StatusCode);
+    }
+
+    [Fact]
+    public async Task ScheduleQueuesAndRunWithoutPayloadStartsIt()
+    {
+        await using var worker = await Worker.Start();
+
+        await worker.Post("/api/schedule", new { payload = new[] { worker.Render("s", 3) } });
+        var scheduled = await worker.Model();
+        Assert.Empty(Worker.Jobs(scheduled));
+        Assert.Single(Keys(scheduled, "scheduledQueueItems"));
+
+        Assert.Equal(HttpStatusCode.OK, (await worker.Post("/api/run", new { payload = (object?)null })).StatusCode);
+
+        var done = await worker.WaitFor(Worker.Done);
+        Assert.Equal("3", Assert.Single(Worker.Jobs(done)).GetProperty("frame").GetString());
+    }
+
+    [Fact]
+    public async Task RemoveKillsTheItemAndDeletesItsReportedFrames()
+    {
+        await using var worker = await Worker.Start();
+        await worker.Run(worker.Render("r", 400, threads: 2));
+        await worker.WaitFor(m => Worker.Jobs(m).All(job => Worker.FrameOf(job) >= 4));
+        var key = Keys(await worker.Model(), "queue").Single();
+
+        var unknown = await worker.Post("/api/remove", new { operation = new { key = "nokey", path = "x" } });
+        Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+        Assert.Equal("Invalid operation for this item.", (await unknown.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetString());
+
+        var removed = await worker.Post("/api/remove", new { operation = new { key, path = WebUtility.UrlEncode(worker.Mask("r")) } });
+
+        Assert.Equal(HttpStatusCode.OK, removed.StatusCode);
+        var model = await worker.WaitFor(m => Worker.Jobs(m).All(job => job.GetProperty("isDone").GetString() == "true"));
+        Assert.Empty(Keys(model, "queue"));
+        Assert.Empty(Keys(model, "scheduledQueueItems"));
+        Assert.Empty(Process.GetProcessesByName("aerendercore"));
+        Assert.All(Worker.Jobs(model), job => Assert.False(File.Exists(worker.Frame("r", Worker.FrameOf(job)))));
+        Assert.True(File.Exists(worker.Frame("r", 1)));
+    }
+
+    [Fact]
+    public async Task AddThreadStartsOneMoreRendererForTheItem()
+    {
+        await using var worker = await Worker.Start();
+        await worker.Run(worker.Render("t", 400));
+        await worker.WaitFor(m => Worker.FrameOf(Worker.Jobs(m)[0]) >= 1);
+
+        Assert.Equal(HttpStatusCode.OK, (await worker.Http.PostAsync("/api/addThread", null)).StatusCode);
+
+        var model = await worker.Model();
+        Assert.Equal(2, model.GetProperty("queue")[0].GetProperty("maxThreads").GetInt32());
+        Assert.Equal(2, Worker.Jobs(model).Count(job => job.GetProperty("isDone").GetString() == ""));
+        Assert.Equal(2, Process.GetProcessesByName("aerendercore").Length);
+    }
+
+    [Fact]
+    public async Task BroadcasterRelaysMessagesAndStopsTheWorkerAfterTheLastClientLeaves()
+    {
+        await using var worker = await Worker.Start();
+        var url = new Uri(worker.Http.BaseAddress!, "/broadcaster");
+        var sender = new HubConnectionBuilder().WithUrl(url).Build();
+        var receiver = new HubConnectionBuilder().WithUrl(url).Build();
+        var received = new TaskCompletionSource<string>();
+        receiver.On<string, string>("ReceiveMessage", (user, message) => received.TrySetResult(user + ": " + message));
+        await sender.StartAsync();
+        await receiver.StartAsync();
+
+        await sender.InvokeAsync("SendMessage", "ui", "hello");
+
+        Assert.Equal("ui: hello", await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        var stopping = worker.Host.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping;
+        await sender.DisposeAsync();
+        await receiver.DisposeAsync();
+        await Task.Delay(TimeSpan.FromSeconds(25));
+        Assert.False(stopping.IsCancellationRequested);
+        await Task.Delay(TimeSpan.FromSeconds(10));
+        Assert.True(stopping.IsCancellationRequested);
+    }
+}
