@@ -98,6 +98,7 @@ sealed class Worker : IAsyncDisposable
         foreach (var process in Process.GetProcessesByName("aerendercore").Concat(Process.GetProcessesByName("processThrottler")))
         {
             process.Kill(true);
+            process.WaitForExit();
         }
         await Host.StopAsync();
         Host.Dispose();
