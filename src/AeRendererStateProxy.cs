@@ -13,6 +13,10 @@ namespace BGRendererMax
     {
         private readonly AeRendererState _state;
         private readonly object _lock = new object();
+        /// <summary>
+        /// Jobs whose process exit has been seen by IsLastJobForRelatedQueueItem.
+        /// </summary>
+        private readonly HashSet<string> _endedJobIds = new HashSet<string>();
 
         public AeRendererStateProxy(AeRendererState state)
         {
@@ -77,6 +81,7 @@ namespace BGRendererMax
                 _state.Jobs.Clear();
                 _state.Queue.Clear();
                 _state.ScheduledQueueItems.Clear();
+                _endedJobIds.Clear();
                 _state.ErrorMessage = "";
                 refreshDoneAndPause();
             }
@@ -179,18 +184,21 @@ namespace BGRendererMax
         }
 
         /// <summary>
-        /// True when the job ended well and no other job of its item runs or is scheduled.
+        /// True when the job ended well and no other job of its item runs or is scheduled. Each
+        /// exit asks this before FinishJobWithId and counts as ended from then on, so of two jobs
+        /// that end at once only the later one is the last.
         /// </summary>
         public bool IsLastJobForRelatedQueueItem(string id, int exitCode)
         {
             lock (_lock)
             {
+                _endedJobIds.Add(id);
                 Job job = getJobById(id);
                 if (exitCode != 0 || job == null)
                 {
                     return false;
                 }
-                return !_state.Jobs.Any(other => other != job && other.GetKey() == job.GetKey() && other.IsDone != "true")
+                return !_state.Jobs.Any(other => other.GetKey() == job.GetKey() && other.IsDone != "true" && !_endedJobIds.Contains(other.Id))
                        && !_state.ScheduledQueueItems.Contains(job.GetKey());
             }
         }

@@ -54,8 +54,7 @@ public class CpuTests
         Assert.Equal(frame, Worker.FrameOf(Worker.Jobs(await worker.Model())[0]));
 
         Assert.Equal(HttpStatusCode.OK, (await worker.Post("/api/pause", new { operation = "Continue" })).StatusCode);
-        var done = await worker.WaitFor(Worker.Done);
+        var done = await worker.WaitFor(m => Worker.Done(m) && Worker.FrameOf(Worker.Jobs(m)[0]) == 40);
         Assert.Equal("NotApplied", PauseState(done));
-        Assert.Equal("40", Worker.Jobs(done)[0].GetProperty("frame").GetString());
     }
 }

@@ -27,12 +27,8 @@ public class QueueTests
         Assert.Equal(new[] { queue[0], queue[0] }, Worker.Jobs(started).Select(j => j.GetProperty("queueItemKey").GetString()));
         Assert.Equal(new[] { queue[1] }, Keys(started, "scheduledQueueItems"));
 
-        var done = await worker.WaitFor(Worker.Done);
-        var jobs = Worker.Jobs(done);
-        Assert.Equal(3, jobs.Length);
-        Assert.All(jobs, job => Assert.Equal("true", job.GetProperty("isDone").GetString()));
-        Assert.Equal("12", jobs[0].GetProperty("frame").GetString());
-        Assert.Equal("3", jobs[2].GetProperty("frame").GetString());
+        var done = await worker.WaitFor(m => Worker.Done(m) && Worker.Jobs(m).Select(Worker.FrameOf).SequenceEqual(new[] { 12, 12, 3 }));
+        Assert.All(Worker.Jobs(done), job => Assert.Equal("true", job.GetProperty("isDone").GetString()));
         Assert.All(Enumerable.Range(1, 12), frame => Assert.StartsWith("P6", File.ReadAllText(worker.Frame("a", frame))));
         Assert.Equal(15, Directory.GetFiles(worker.Output, "*.ppm").Length);
 
@@ -52,8 +48,7 @@ public class QueueTests
 
         Assert.Equal(HttpStatusCode.OK, (await worker.Post("/api/run", new { payload = (object?)null })).StatusCode);
 
-        var done = await worker.WaitFor(Worker.Done);
-        Assert.Equal("3", Assert.Single(Worker.Jobs(done)).GetProperty("frame").GetString());
+        await worker.WaitFor(m => Worker.Done(m) && Worker.FrameOf(Assert.Single(Worker.Jobs(m))) == 3);
     }
 
     [Fact]
