@@ -334,6 +334,8 @@ namespace BGRendererMax
                     process.EnableRaisingEvents = true;
                     process.Exited += delegate(object sender, EventArgs _args)
                     {
+                        // Exited can come before the last output lines; this waits for them.
+                        process.WaitForExit();
                         Serilog.Log.Warning("AfterCodecs Exit time    : {0}\n" +
                         "AfterCodecs Exit code    : {1}\n",
                         process.ExitTime, process.ExitCode);
@@ -453,6 +455,8 @@ namespace BGRendererMax
                     });
                     process.Exited += delegate(object sender, EventArgs args)
                     {
+                        // Exited can come before the last output lines; this waits for them.
+                        process.WaitForExit();
                         // Asked before FinishJobWithId, so the last job of the item is still found
                         // by its id when looking up the queue item.
                         bool isLastForQueueItem = state.IsLastJobForRelatedQueueItem(currentJobId, process.ExitCode);

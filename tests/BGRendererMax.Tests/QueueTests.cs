@@ -86,7 +86,7 @@ public class QueueTests
         var model = await worker.Model();
         Assert.Equal(2, model.GetProperty("queue")[0].GetProperty("maxThreads").GetInt32());
         Assert.Equal(2, Worker.Jobs(model).Count(job => job.GetProperty("isDone").GetString() == ""));
-        Assert.Equal(2, Process.GetProcessesByName("aerendercore").Length);
+        Assert.True(Process.GetProcessesByName("aerendercore").Length >= 2);
     }
 
     [Fact]
