@@ -78,6 +78,10 @@ namespace BGRendererMax
                     var stats = new CPUStats { Percents = 0 };
                     _aerender.SetCPUStats(stats);
                 }
+                foreach (Process process in localAerenderCore)
+                {
+                    process.Dispose();
+                }
             }
             catch (Exception ex)
             {

@@ -15,11 +15,11 @@ namespace BGRendererMax
         public MirrorServiceConnector(IAppStateAccess stateAccess)
         {
             // Id names this service to the mirror server. Key encrypts each snapshot, so a
-            // receiver needs the same five-character key to read it.
+            // receiver needs the same 22-character key (about 131 bits) to read it.
             _serviceKey = new ServiceKey
             {
                 Id = KeyGenerator.GetUniqueKey(16),
-                Key = KeyGenerator.GetUniqueKey(5)
+                Key = KeyGenerator.GetUniqueKey(22)
             };
 
             _stateAccess = stateAccess;
@@ -43,6 +43,11 @@ namespace BGRendererMax
         public async Task<bool> Connect(MirrorService mirrorService)
         {
             _mirrorService = mirrorService;
+            if (_mirrorServiceWsConnection != null)
+            {
+                // Stops the previous connection and its automatic reconnect.
+                await _mirrorServiceWsConnection.DisposeAsync();
+            }
             _mirrorServiceWsConnection = new HubConnectionBuilder()
                 .WithUrl(_mirrorService.ServerUrl, Microsoft.AspNetCore.Http.Connections.HttpTransportType.WebSockets, options =>
                 {
@@ -101,11 +106,11 @@ namespace BGRendererMax
                         Console.WriteLine("Sending");
                         await _mirrorServiceWsConnection.SendAsync("updateStatus", _serviceKey.Id, data);
                     }
-                    else
+                    else if (_mirrorServiceWsConnection.State == HubConnectionState.Disconnected)
                     {
                         Console.WriteLine("Reconnecting");
-                        // This call only reconnects. The current snapshot is not sent and waits
-                        // for a later window.
+                        // This call only reconnects, and only once the automatic reconnect has
+                        // given up. The current snapshot is not sent and waits for a later window.
                         await _mirrorServiceWsConnection.StartAsync();
                     }
                 } else
@@ -130,7 +135,10 @@ namespace BGRendererMax
         {
             try
             {
-                await _mirrorServiceWsConnection.StopAsync();
+                if (_mirrorServiceWsConnection != null)
+                {
+                    await _mirrorServiceWsConnection.StopAsync();
+                }
                 // Resetting to an inactive config turns later Sync calls into no-ops.
                 _mirrorService = new MirrorService
                 {

@@ -32,6 +32,11 @@ namespace BGRendererMax
             try
             {
                 _networkRender = networkRender;
+                if (_networkRenderWsConnection != null)
+                {
+                    // Stops the previous connection and its automatic reconnect.
+                    await _networkRenderWsConnection.DisposeAsync();
+                }
                 _networkRenderWsConnection = new HubConnectionBuilder()
                     .WithUrl(networkRender.WsUrl, Microsoft.AspNetCore.Http.Connections.HttpTransportType.WebSockets, options =>
                     {
@@ -62,7 +67,10 @@ namespace BGRendererMax
         {
             try
             {
-                await _networkRenderWsConnection.StopAsync();
+                if (_networkRenderWsConnection != null)
+                {
+                    await _networkRenderWsConnection.StopAsync();
+                }
                 // The config returns to the inactive defaults set in the constructor.
                 _networkRender = new NetworkRender
                 {
@@ -86,16 +94,14 @@ namespace BGRendererMax
         }
         public async Task<bool> InvokeAsync(string methodName, object arg1)
         {
-            // The hub's boolean result is discarded. Exceptions from the call reach the caller,
+            // The hub's boolean result is returned. Exceptions from the call reach the caller,
             // unlike in Connect and Disconnect.
-            await _networkRenderWsConnection.InvokeAsync<bool>(methodName, arg1);
-            return true;
+            return await _networkRenderWsConnection.InvokeAsync<bool>(methodName, arg1);
         }
 
         public async Task<bool> InvokeAsync(string methodName, object arg1, object arg2)
         {
-            await _networkRenderWsConnection.InvokeAsync<bool>(methodName, arg1, arg2);
-            return true;
+            return await _networkRenderWsConnection.InvokeAsync<bool>(methodName, arg1, arg2);
         }
     }
 }

@@ -64,8 +64,8 @@ namespace BGRendererMax
             // before taking the range.
             var removedFrameNumbers = framesToDelete.Select(DataUtils.GetPositiveNumberFromString).Where( x => x > 0).ToArray();
             // Deletion spans Min to Max + 1, so frames 10, 12 and 15 give the range 10 to 16. If
-            // every name parsed to zero or less, Min throws on the empty array.
-            if(framesToDelete.Count > 0){
+            // every name parsed to zero or less, nothing is deleted.
+            if(removedFrameNumbers.Length > 0){
                 FileSystemOperations.ApplyOperationToFilesRangeByMask(
                     WebUtility.UrlDecode(operation.Path), 
                     (int)removedFrameNumbers.Min(), 
@@ -243,8 +243,6 @@ namespace BGRendererMax
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
 
-                    // is called once. 
-                    process.EnableRaisingEvents = true;
                     // Exited fires only because EnableRaisingEvents is set; the handler completes
                     // the task that keeps the using block, and so the Process object, alive.
                     process.Exited += delegate(object sender, EventArgs _args)
@@ -256,6 +254,9 @@ namespace BGRendererMax
                         state.removeLimiterFromList(process.Id);
                         eventHandled.SetResult(process.ExitCode);
                     };
+                    // Set after Exited is attached, so a process that has already ended still
+                    // calls the handler, once.
+                    process.EnableRaisingEvents = true;
                 
                     await eventHandled.Task;
 
@@ -274,12 +275,10 @@ namespace BGRendererMax
 
         }
         /// <summary>
-        /// Echoes throttler output to the console; lines that are null are still written once by
-        /// the first call.
+        /// Echoes throttler output to the console once; the null that ends a stream is skipped.
         /// </summary>
         internal async static void dd(object sendingProcess, DataReceivedEventArgs outLine)
         {
-            System.Console.WriteLine(outLine.Data);
             if (outLine.Data != null)
             {
                 System.Console.WriteLine(outLine.Data);
@@ -330,8 +329,6 @@ namespace BGRendererMax
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
 
-                    // is called once. 
-                    process.EnableRaisingEvents = true;
                     process.Exited += delegate(object sender, EventArgs _args)
                     {
                         // Exited can come before the last output lines; this waits for them.
@@ -351,6 +348,9 @@ namespace BGRendererMax
                         }
                         eventHandled.SetResult(process.ExitCode);
                     };
+                    // Set after Exited is attached, so a process that has already ended still
+                    // calls the handler, once.
+                    process.EnableRaisingEvents = true;
                 
                     await eventHandled.Task;
                 }
@@ -428,8 +428,6 @@ namespace BGRendererMax
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
 
-                    // is called once. 
-                    process.EnableRaisingEvents = true;
                     // Waits 3 s after start so renderer processes exist when the throttler scans
                     // for them; only limits strictly between 0 and 100 trigger throttling.
                     Task.Run(async () =>
@@ -508,6 +506,9 @@ namespace BGRendererMax
 
                         eventHandled.SetResult(process.ExitCode);
                     };
+                    // Set after Exited is attached, so a process that has already ended still
+                    // calls the handler, once.
+                    process.EnableRaisingEvents = true;
                     await eventHandled.Task;
                     
 

@@ -29,14 +29,20 @@ namespace BGRendererMax.WSServer
         /// </summary>
         public override async Task OnConnectedAsync()
         {
-            UserHandler.ConnectedIds.Add(Context.ConnectionId);
+            lock (UserHandler.ConnectedIds)
+            {
+                UserHandler.ConnectedIds.Add(Context.ConnectionId);
+            }
             Log.Warning("ON CONNECT, {@connection}", Context.ConnectionId);
             await base.OnConnectedAsync();
         }
 
         public override async Task OnDisconnectedAsync(Exception exception)
         {
-            UserHandler.ConnectedIds.Remove(Context.ConnectionId);
+            lock (UserHandler.ConnectedIds)
+            {
+                UserHandler.ConnectedIds.Remove(Context.ConnectionId);
+            }
             await base.OnDisconnectedAsync(exception);
             // Shutdown needs both no clients and no unfinished jobs, checked now and again after
             // 30 s, so a quick reconnect keeps the service alive.

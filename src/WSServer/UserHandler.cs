@@ -6,7 +6,7 @@ namespace BGRendererMax.WSServer
     {
         /// <summary>
         /// This set is shared across all hub instances; connects and disconnects may call it
-        /// concurrently.
+        /// concurrently, so they change it under a lock on the set.
         /// </summary>
         public static HashSet<string> ConnectedIds = new HashSet<string>();
     }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -19,7 +20,7 @@ public class MirrorTests
         var second = await worker.Http.GetFromJsonAsync<JsonElement>("/api/serviceKey");
 
         Assert.Matches("^[a-zA-Z0-9]{16}$", first.GetProperty("id").GetString());
-        Assert.Matches("^[a-zA-Z0-9]{5}$", first.GetProperty("key").GetString());
+        Assert.Matches("^[a-zA-Z0-9]{22}$", first.GetProperty("key").GetString());
         Assert.Equal(first.ToString(), second.ToString());
     }
 
@@ -41,6 +42,9 @@ public class MirrorTests
             var config = await worker.Http.GetFromJsonAsync<JsonElement>("/api/mirrorConfig");
             Assert.True(config.GetProperty("isActive").GetBoolean());
             Assert.Equal(serverUrl, config.GetProperty("serverUrl").GetString());
+            var connections = Connections(port);
+            Assert.Equal(HttpStatusCode.OK, (await worker.Post("/api/mirrorConfig", new { isActive = true, serverUrl })).StatusCode);
+            Assert.Equal(connections, Connections(port));
 
             await worker.Run(worker.Render("w", 30));
 
@@ -100,6 +104,9 @@ public class MirrorTests
             await Task.Delay(200);
         }
     }
+
+    static int Connections(int port) => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+        .Count(connection => connection.RemoteEndPoint.Port == port && connection.State == TcpState.Established);
 
     static int FreePort()
     {

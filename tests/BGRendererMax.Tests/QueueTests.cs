@@ -72,6 +72,17 @@ public class QueueTests
         Assert.Empty(Process.GetProcessesByName("aerendercore"));
         Assert.All(Worker.Jobs(model), job => Assert.False(File.Exists(worker.Frame("r", Worker.FrameOf(job)))));
         Assert.True(File.Exists(worker.Frame("r", 1)));
+
+        // A renderer that has reported only frame 0 leaves no frame to delete.
+        var atFrameZero = worker.Render("z", 9);
+        atFrameZero["aepath"] = Path.Combine(worker.Output, "aerendercore");
+        File.WriteAllText((string)atFrameZero["aepath"], "#!/bin/sh\necho 'PROGRESS:  0:00:00:00 (0) : 1'\nsleep 60\n");
+        File.SetUnixFileMode((string)atFrameZero["aepath"], UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        await worker.Run(atFrameZero);
+        await worker.WaitFor(m => Worker.Jobs(m).Any(job => job.GetProperty("frame").GetString() == "0"));
+        key = Keys(await worker.Model(), "queue").Single();
+        removed = await worker.Post("/api/remove", new { operation = new { key, path = WebUtility.UrlEncode(worker.Mask("z")) } });
+        Assert.Equal(HttpStatusCode.OK, removed.StatusCode);
     }
 
     [Fact]
