@@ -69,7 +69,8 @@ public class QueueTests
         var model = await worker.WaitFor(m => Worker.Jobs(m).All(job => job.GetProperty("isDone").GetString() == "true"));
         Assert.Empty(Keys(model, "queue"));
         Assert.Empty(Keys(model, "scheduledQueueItems"));
-        Assert.Empty(Process.GetProcessesByName("aerendercore"));
+        // A shell that a renderer forked just as it was killed may still be ending.
+        Assert.True(SpinWait.SpinUntil(() => Process.GetProcessesByName("aerendercore").Length == 0, TimeSpan.FromSeconds(5)));
         Assert.All(Worker.Jobs(model), job => Assert.False(File.Exists(worker.Frame("r", Worker.FrameOf(job)))));
         Assert.True(File.Exists(worker.Frame("r", 1)));
 
