@@ -33,12 +33,12 @@ namespace BGRendererMax
 var regexCurrentFrameNumber = @"PROGRESS:\s\s\(?(Skipping|Ignorando|スキップ|Omitiendo|\u001F@>\?CA:|ÉXÉLÉbÉv)?\s?\d+(;|:)\d+(;|:)\d+(;|:)\d+\s?(verr.\signorato|ignor.|wird\s.bersprungen)?\)?\s\((?<Frame>\d+)\)\s?:\s(?<SecFrame>\d+)";
 // Matches progress lines that carry a timecode of four number groups split by ':' or ';', an
 // optional localized skip marker, then "(frame) : seconds".
-Regex rgx1 = new Regex(regexCurrentFrameNumber);
+Regex frameRegex = new Regex(regexCurrentFrameNumber);
 
-var match1 = rgx1.Matches(line);
+var timecodeMatches = frameRegex.Matches(line);
 
             // If a line holds several matches, the last one wins.
-            foreach (Match m in match1)
+            foreach (Match m in timecodeMatches)
             {
                 if (!string.IsNullOrEmpty(m.Groups["Frame"].Value))
                 {
@@ -77,11 +77,11 @@ var match1 = rgx1.Matches(line);
             // was. Running it after the first pattern means its values overwrite any match from
             // above.
             regexCurrentFrameNumber = @"PROGRESS:\s\s\(?(Skipping|Ignorando|スキップ|Omitiendo|\u001F@>\?CA:|ÉXÉLÉbÉv)?\s?\d{5}\s?(verr.\signorato|ignor.|wird\s.bersprungen)?\)?\s\((?<Frame>\d+)\)\s?:\s(?<SecFrame>\d+)";
-           rgx1 = new Regex(regexCurrentFrameNumber);
+           frameRegex = new Regex(regexCurrentFrameNumber);
 
-            var match11 = rgx1.Matches(line);
+            var counterMatches = frameRegex.Matches(line);
 
-            foreach (Match m in match11)
+            foreach (Match m in counterMatches)
             {
                 if (!string.IsNullOrEmpty(m.Groups["Frame"].Value))
                 {
@@ -99,11 +99,11 @@ var match1 = rgx1.Matches(line);
 
             // Each alternative is the elapsed-time label in a different log language. SecTotal is
             // kept as the raw digit string.
-            var rgx = new Regex(regexTotalElapsed);
+            var totalElapsedRegex = new Regex(regexTotalElapsed);
             
-            var match = rgx.Matches(line);
+            var totalElapsedMatches = totalElapsedRegex.Matches(line);
 
-            foreach (Match m in match)
+            foreach (Match m in totalElapsedMatches)
             {
                 if (!string.IsNullOrEmpty(m.Groups["SecTotal"].Value))
                 {

@@ -40,18 +40,18 @@ namespace BGRendererMax
         {
             try
             {
-                Process[] processCpuCore = Process.GetProcessesByName("aerendercore");
-                Process[] processAe = Process.GetProcessesByName("AfterFX.com");
-                Process[] localAerenderCore = processCpuCore.Concat(processAe).ToArray();
+                Process[] aeRenderCoreProcesses = Process.GetProcessesByName("aerendercore");
+                Process[] afterFxProcesses = Process.GetProcessesByName("AfterFX.com");
+                Process[] renderProcesses = aeRenderCoreProcesses.Concat(afterFxProcesses).ToArray();
 
-                if (localAerenderCore.Length > 0)
+                if (renderProcesses.Length > 0)
                 {
                     DateTime startTime = DateTime.UtcNow;
                     TimeSpan startCpuUsage = TimeSpan.FromMilliseconds(0);
 
                     // TotalProcessorTime is summed over all cores, so the figure can pass 100. For
                     // example, 3000 ms of CPU over 1000 ms of wall time reports 300.
-                    startCpuUsage = localAerenderCore.Aggregate(startCpuUsage,
+                    startCpuUsage = renderProcesses.Aggregate(startCpuUsage,
                                 (current, proc) => current + proc.TotalProcessorTime);
                         
 
@@ -61,7 +61,7 @@ namespace BGRendererMax
 
                     DateTime endTime = DateTime.UtcNow;
                     TimeSpan endCpuUsage = TimeSpan.FromMilliseconds(0);
-                    endCpuUsage = localAerenderCore.Aggregate(endCpuUsage,
+                    endCpuUsage = renderProcesses.Aggregate(endCpuUsage,
                                 (current, proc) => current + proc.TotalProcessorTime);
 
                     var cpuUsedMs = (endCpuUsage - startCpuUsage).TotalMilliseconds;
@@ -78,7 +78,7 @@ namespace BGRendererMax
                     var stats = new CPUStats { Percents = 0 };
                     _aerender.SetCPUStats(stats);
                 }
-                foreach (Process process in localAerenderCore)
+                foreach (Process process in renderProcesses)
                 {
                     process.Dispose();
                 }

@@ -87,15 +87,15 @@ namespace BGRendererMax
         /// </summary>
         bool shouldSpawnThread()
         {
-            int thredsNum = GetState().GetCurrentThreadsNumber();
+            int threadsNum = GetState().GetCurrentThreadsNumber();
             int length = GetState().getScheduledQueueItemsCount();
             if (length == 0)
             {
                 return false;
             }
-            int NextItem = GetState().getNextScheduledItem();
-            RenderQueueItem queueItem = GetState().getQueueItemByIndex(NextItem);
-            return queueItem.MaxThreads > thredsNum;
+            int nextIndex = GetState().getNextScheduledItem();
+            RenderQueueItem queueItem = GetState().getQueueItemByIndex(nextIndex);
+            return queueItem.MaxThreads > threadsNum;
         }
 
         public void AddThread()
@@ -233,8 +233,8 @@ namespace BGRendererMax
                     process.StartInfo.RedirectStandardError = true;
 
                     // Attach event handler for each output
-                    process.OutputDataReceived += new DataReceivedEventHandler(dd);
-                    process.ErrorDataReceived += new DataReceivedEventHandler(dd);
+                    process.OutputDataReceived += new DataReceivedEventHandler(EchoOutputDataReceived);
+                    process.ErrorDataReceived += new DataReceivedEventHandler(EchoOutputDataReceived);
 
                     process.Start();
                     // Recorded right after Start so a later call can kill this throttler by pid.
@@ -277,7 +277,7 @@ namespace BGRendererMax
         /// <summary>
         /// Echoes throttler output to the console once; the null that ends a stream is skipped.
         /// </summary>
-        internal async static void dd(object sendingProcess, DataReceivedEventArgs outLine)
+        internal async static void EchoOutputDataReceived(object sendingProcess, DataReceivedEventArgs outLine)
         {
             if (outLine.Data != null)
             {
@@ -413,8 +413,8 @@ namespace BGRendererMax
                     process.StartInfo.RedirectStandardError = true;
 
                     // Attach event handler for each output
-                    process.OutputDataReceived += new DataReceivedEventHandler(ParceAndLogOutputDataReceived);
-                    process.ErrorDataReceived += new DataReceivedEventHandler(ParceAndLogOutputDataReceived);
+                    process.OutputDataReceived += new DataReceivedEventHandler(ParseAndLogOutputDataReceived);
+                    process.ErrorDataReceived += new DataReceivedEventHandler(ParseAndLogOutputDataReceived);
 
                     process.Start();
                     // The process is added to the item's threads and the job registered before
@@ -523,7 +523,7 @@ namespace BGRendererMax
                 Log.Warning("Catch error here. Error: " + e);
             }
 
-            async void ParceAndLogOutputDataReceived(object sendingProcess, DataReceivedEventArgs outLine)
+            async void ParseAndLogOutputDataReceived(object sendingProcess, DataReceivedEventArgs outLine)
             {
                 Console.WriteLine(outLine.Data);
                 if (outLine.Data == null) {
@@ -573,7 +573,7 @@ namespace BGRendererMax
         }
         
         /// <summary>
-        /// Evaluage if queueItem contains preRender or postRenders  
+        /// Runs the item's pre-renders, if it has any, then starts one renderer for it.
         /// </summary>
         /// <param name="queueItem"></param>
         private async void startProcessingFor(RenderQueueItem queueItem)
