@@ -16,8 +16,7 @@ namespace BGRendererMax
         public async Task<bool> SetCpuLimitValue(CPUStats cpuStats)
         {
             GetState().setCPULimit(cpuStats.Limit);
-            bool status = await Task.Run(() => true);
-            return status;
+            return await Task.Run(() => true);
         }
 
     }

@@ -42,9 +42,7 @@ namespace BGRendererMax
         public async Task<bool> removeOnOutputNotifications()
         {
             // Throws if no listener was added, since _onOutputNotifications is then null.
-            bool isDone = await _onOutputNotifications.Disconnect();
-
-            return isDone;
+            return await _onOutputNotifications.Disconnect();
 
         }
 
@@ -68,8 +66,8 @@ namespace BGRendererMax
             if(removedFrameNumbers.Length > 0){
                 FileSystemOperations.ApplyOperationToFilesRangeByMask(
                     WebUtility.UrlDecode(operation.Path), 
-                    (int)removedFrameNumbers.Min(), 
-                    (int)removedFrameNumbers.Max() + 1, 
+                    removedFrameNumbers.Min(), 
+                    removedFrameNumbers.Max() + 1, 
                     (FileInfo file) => {
                     Console.WriteLine("Deleting because canceled: " + file.Name);
                     file.Delete();
@@ -179,8 +177,7 @@ namespace BGRendererMax
         public async Task<bool> RunAudioPlayer()
         {
             AudioPlayer audioPlayer = new AudioPlayer(GetState(), Configuration);
-            bool isPlayed = await audioPlayer.Play();
-            return isPlayed;
+            return await audioPlayer.Play();
         }
 
         /// <summary>
@@ -250,7 +247,6 @@ namespace BGRendererMax
                         Serilog.Log.Warning("ProcessThrottler Exit time    : {0}\n" +
                         "ProcessThrottler Exit code    : {1}\n",
                         process.ExitTime, process.ExitCode);
-                        int exitCode = process.ExitCode;
                         state.removeLimiterFromList(process.Id);
                         eventHandled.SetResult(process.ExitCode);
                     };
@@ -487,7 +483,7 @@ namespace BGRendererMax
                         Serilog.Log.Warning("Exit time    : {0}\n" +
                         "Exit code    : {1}\n",
                         process.ExitTime, process.ExitCode);
-                        var t = Task.Run(() =>
+                        _ = Task.Run(() =>
                         {
                             // Listener sync is fire-and-forget; with no listener the inner task
                             // returns false.
@@ -563,7 +559,7 @@ namespace BGRendererMax
 
                 }
 
-                var t = Task.Run(() =>
+                _ = Task.Run(() =>
                 {
                     // Syncs listeners after each output line; returns null when none is added.
                     return _onOutputNotifications != null ? _onOutputNotifications?.Sync() : null;
